@@ -1,17 +1,9 @@
 using System.Globalization;
 using System.Runtime.InteropServices;
+using System.Text;
 using System.Text.RegularExpressions;
 
 namespace TorvaRix.PortableDisplay;
-
-internal sealed record LogEntry(DateTimeOffset Time, string State, string Message, string Detail)
-{
-    internal string Body => $"{ReadableLog.Header(Time)}\n{ReadableLog.Line(Time, State, Message)}";
-    /// <summary>
-    /// Always uses a fixed UTC+9 offset, whatever the machine's time zone.
-    /// </summary>
-    internal string Technical => $"{Time.ToOffset(TimeSpan.FromHours(9)).ToString("yyyy-MM-dd HH:mm:ss.fff zzz", CultureInfo.InvariantCulture)} | {State} | {Message} | {Detail}";
-}
 
 internal static partial class ReadableLog
 {
@@ -53,6 +45,39 @@ internal static partial class ReadableLog
         redacted = Regex.Replace(redacted, @"(?i)(https?://)[^\s/@]+:[^\s/@]+@", "$1[가림]@");
         // Output is capped at 4096 characters, with a marker line added after the cut.
         return redacted.Length <= MaxDetailLength ? redacted : redacted[..MaxDetailLength] + "\n[상세 길이 제한]";
+    }
+
+    /// <summary>
+    /// Appends one entry in UTF-8 without BOM. The date header is written before the first line of
+    /// each Korean-time day per log file, and a non-empty detail follows redacted and indented.
+    /// </summary>
+    internal static LogEntry Record(
+        string path,
+        string state,
+        string message,
+        string detail = "",
+        DateTimeOffset? time = null)
+    {
+        var entry = new LogEntry(time ?? DateTimeOffset.Now, state, message, Redact(detail));
+        // The first call comes before any log folder exists.
+        Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(path))!);
+        lock (Gate)
+        {
+            var text = new StringBuilder();
+            var date = DateOnly.FromDateTime(entry.Time.ToOffset(TimeSpan.FromHours(9)).DateTime);
+            if (!LastDate.TryGetValue(path, out var last) || last != date)
+            {
+                text.Append(Header(entry.Time)).Append('\n');
+                LastDate[path] = date;
+            }
+            text.Append(Line(entry.Time, state, message)).Append('\n');
+            if (detail.Length > 0)
+            {
+                text.Append("  ").Append(entry.Detail).Append('\n');
+            }
+            File.AppendAllText(path, text.ToString(), new UTF8Encoding(false));
+        }
+        return entry;
     }
 
     internal static LogEntry ProcessExited(
