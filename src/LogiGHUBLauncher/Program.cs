@@ -26,6 +26,36 @@ internal static class Program
     [DllImport("user32.dll", CharSet = CharSet.Unicode)]
     private static extern int MessageBoxW(nint owner, string text, string caption, uint type);
 
+    [DllImport("wintrust.dll", CharSet = CharSet.Unicode)]
+    private static extern int WinVerifyTrust(nint window, ref Guid action, ref WinTrustData data);
+
+    [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]
+    private struct WinTrustFileInfo
+    {
+        public uint Size;
+        public string FilePath;
+        public nint File;
+        public nint KnownSubject;
+    }
+
+    [StructLayout(LayoutKind.Sequential)]
+    private struct WinTrustData
+    {
+        public uint Size;
+        public nint PolicyCallbackData;
+        public nint SipClientData;
+        public uint UiChoice;
+        public uint RevocationChecks;
+        public uint UnionChoice;
+        public nint File;
+        public uint StateAction;
+        public nint StateData;
+        public nint UrlReference;
+        public uint ProvFlags;
+        public uint UiContext;
+        public nint SignatureSettings;
+    }
+
     [STAThread]
     private static int Main(string[] args)
     {
@@ -216,8 +246,19 @@ internal static class Program
 
     private static void VerifySignedExecutable(string executablePath)
     {
+        var fileInfo = Marshal.AllocHGlobal(Marshal.SizeOf<WinTrustFileInfo>());
+        Marshal.StructureToPtr(new WinTrustFileInfo { Size = (uint)Marshal.SizeOf<WinTrustFileInfo>(), FilePath = executablePath }, fileInfo, false);
         try
         {
+            // WINTRUST_ACTION_GENERIC_VERIFY_V2 on a file (WTD_CHOICE_FILE 1, WTD_UI_NONE 2) checks
+            // that the signature covers the file's current content and that its signer chains to a
+            // trusted root; 0 means trusted.
+            var verifyAction = new Guid("00AAC56B-CD44-11D0-8CC2-00C04FC295EE");
+            var trustData = new WinTrustData { Size = (uint)Marshal.SizeOf<WinTrustData>(), UiChoice = 2, UnionChoice = 1, File = fileInfo };
+            if (WinVerifyTrust(nint.Zero, ref verifyAction, ref trustData) != 0)
+            {
+                throw new InvalidOperationException("업데이트된 실행 파일의 서명 검증에 실패했습니다.");
+            }
             // CreateFromSignedFile throws for a file without an Authenticode signature. Every
             // exception here, including the chain failure below, is rewrapped with the original as
             // the inner exception.
@@ -232,6 +273,11 @@ internal static class Program
         catch (Exception ex)
         {
             throw new InvalidOperationException("LogiGHUB 실행 파일 서명을 확인할 수 없습니다.", ex);
+        }
+        finally
+        {
+            Marshal.DestroyStructure<WinTrustFileInfo>(fileInfo);
+            Marshal.FreeHGlobal(fileInfo);
         }
     }
 

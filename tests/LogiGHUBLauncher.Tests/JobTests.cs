@@ -62,7 +62,8 @@ public sealed class JobTests : IDisposable
     private (int ExitCode, string Output, string Error) Launch(params string[] args) => Run("", "LogiGHUBLauncher", args);
 
     /// <summary>
-    /// Writes a self-signed certificate in DER as the update and trusts it through SSL_CERT_FILE.
+    /// Writes the update as the stand-ins read a signed file: a script holding its signer's self-signed
+    /// certificate, then a CMS signature by openssl over both; the signer is trusted through SSL_CERT_FILE.
     /// </summary>
     private string SignedUpdate()
     {
@@ -70,8 +71,13 @@ public sealed class JobTests : IDisposable
         var request = new CertificateRequest("CN=Launcher Test Signer", key, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
         using var certificate = request.CreateSelfSigned(DateTimeOffset.Now.AddDays(-1), DateTimeOffset.Now.AddDays(1));
         File.WriteAllText(Path.Combine(root, "signer.pem"), certificate.ExportCertificatePem());
+        File.WriteAllText(Path.Combine(root, "signer.key"), key.ExportPkcs8PrivateKeyPem());
         var update = Path.Combine(root, "update.bin");
-        File.WriteAllBytes(update, certificate.RawData);
+        File.WriteAllText(update, "#!/bin/sh\nexit 0\n" + certificate.ExportCertificatePem() + "\n");
+        using var openssl = Process.Start("openssl", ["cms", "-sign", "-binary", "-in", update, "-signer", Path.Combine(root, "signer.pem"),
+            "-inkey", Path.Combine(root, "signer.key"), "-outform", "PEM", "-out", update + ".cms"]);
+        openssl.WaitForExit();
+        File.AppendAllText(update, File.ReadAllText(update + ".cms"));
         return update;
     }
 
@@ -141,10 +147,16 @@ public sealed class JobTests : IDisposable
 
         File.Delete(Path.Combine(app, "PORTABLE-VERSION.txt"));
         Directory.Delete(Path.Combine(root, "releases"), true);
-        Vendor("printf 'not signed' > \"$0\"");
-        Assert.Equal(1, Launch().ExitCode);
-        Assert.False(File.Exists(Path.Combine(app, "PORTABLE-VERSION.txt")));
-        Assert.False(Directory.Exists(Path.Combine(root, "releases")));
+        // A change after signing keeps the trusted certificate but no longer matches the signature.
+        var altered = Path.Combine(root, "altered.bin");
+        File.WriteAllText(altered, File.ReadAllText(SignedUpdate()).Replace("exit 0", "exit 1"));
+        foreach (var body in new[] { "printf 'not signed' > \"$0\"", $"exec cp '{altered}' \"$0\"" })
+        {
+            Vendor(body);
+            Assert.Equal(1, Launch().ExitCode);
+            Assert.False(File.Exists(Path.Combine(app, "PORTABLE-VERSION.txt")));
+            Assert.False(Directory.Exists(Path.Combine(root, "releases")));
+        }
         Assert.Contains("LogiGHUB 실행 파일 서명을 확인할 수 없습니다.", File.ReadAllText(LegacyLog));
     }
 
