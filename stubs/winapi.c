@@ -76,7 +76,7 @@ struct trust_data {
     struct file_info *file;
 };
 
-long WinVerifyTrust(void *window, void *action, struct trust_data *data)
+int32_t WinVerifyTrust(void *window, void *action, struct trust_data *data)
 {
     static const char marker[] = "-----BEGIN CMS-----";
     char path[4096] = "", *content = NULL, *signature = NULL;
@@ -109,5 +109,5 @@ long WinVerifyTrust(void *window, void *action, struct trust_data *data)
         BIO_free(signed_bytes);
     }
     free(content);
-    return trusted ? 0 : (long)0x800B0100; /* ERROR_SUCCESS : TRUST_E_NOSIGNATURE */
+    return trusted ? 0 : (int32_t)0x800B0100; /* ERROR_SUCCESS : TRUST_E_NOSIGNATURE, a 32-bit LONG as on Windows */
 }
