@@ -5,7 +5,7 @@ using System.Text.RegularExpressions;
 
 namespace TorvaRix.PortableDisplay;
 
-internal static partial class ReadableLog
+internal static class ReadableLog
 {
     private const int MaxDetailLength = 4096;
     private static readonly object Gate = new();
