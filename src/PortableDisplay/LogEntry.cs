@@ -2,10 +2,6 @@ namespace TorvaRix.PortableDisplay;
 
 internal sealed record LogEntry(DateTimeOffset Time, string State, string Message, string Detail)
 {
-    public DateTimeOffset Time { get; } = Time;
-
-    public string State { get; } = State;
-
     internal string Body => ReadableLog.Header(Time) + "\n" + ReadableLog.Line(Time, State, Message);
 
     /// <summary>
