@@ -115,14 +115,13 @@ internal static class Program
             }
             // The startup executable stops after registration and never launches the vendor
             // program.
-            if (string.Equals(Path.GetFileNameWithoutExtension(Environment.ProcessPath), "LogiGHUBStartup", StringComparison.OrdinalIgnoreCase))
+            if (startupMaintenance)
             {
                 ReadableLog.Record(logPath, "완료", "현재 PC의 시작 등록과 로그 폴더 준비를 확인했습니다. G HUB 화면은 실행하지 않았습니다.", "Startup registration and settings verification completed.");
                 return 0;
             }
-            // This is the same test as explicitRegistration. It returns before hashing, so a
-            // registration-only run never needs the target file to exist.
-            if (args.Length == 1 && (string.Equals(args[0], "--register", StringComparison.OrdinalIgnoreCase) || string.Equals(args[0], "--ensure-registration", StringComparison.OrdinalIgnoreCase)))
+            // Returns before hashing, so a registration-only run never needs the target file.
+            if (explicitRegistration)
             {
                 ReadableLog.Record(logPath, "완료", "현재 PC의 등록 갱신을 마쳤습니다. 서버 저장이나 장치 동작 결과가 아닙니다.", "Registration verification completed.");
                 return 0;
